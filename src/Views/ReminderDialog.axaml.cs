@@ -9,6 +9,7 @@ using System;
 using System.Globalization;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Jalvotia.Services;
 
 namespace Jalvotia.Views;
