@@ -155,7 +155,7 @@ public sealed class AppsProvider
             LoadAppsFolder(collected);
         })
         { IsBackground = true, Name = "Spot app scan" };
-        scan.SetApartmentState(ApartmentState.STA); // ← WScript.Shell требует STA
+        if (OperatingSystem.IsWindows()) scan.SetApartmentState(ApartmentState.STA); // ← WScript.Shell требует STA
         scan.Start();
         // Blocks the caller until all three sources are scanned.
         scan.Join();
