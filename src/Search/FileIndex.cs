@@ -83,7 +83,7 @@ public sealed class FileIndex
     /// <summary>Path of the compressed on-disk index cache.</summary>
     public string CachePath =>
         System.IO.Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             "Jalvotia", "file-index.cache");
 
     /// <summary>

@@ -60,7 +60,7 @@ public sealed class SettingsService
     public event Action? Saved;
 
     public string FolderPath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Jalvotia");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Jalvotia");
 
     public string FilePath => Path.Combine(FolderPath, "settings.json");
 
