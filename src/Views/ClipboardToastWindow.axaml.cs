@@ -24,10 +24,10 @@ public partial class ClipboardToastWindow : Window
     {
         EntryText.Text = entry.Headline;
         Show();
-        if (Screens.Primary is { } screen)
+        if ((Screens.Primary ?? Screens.All.FirstOrDefault()) is { } screen)
         {
             var area = screen.WorkingArea;
-            var size = PixelSize.FromSize(Bounds.Size, screen.Scaling);
+            var size = PixelSize.FromSize(DesiredSize, screen.Scaling);
             Position = new PixelPoint(area.Right - size.Width - 16, area.Bottom - size.Height - 16);
         }
         _hideTimer.Stop();

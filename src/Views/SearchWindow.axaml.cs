@@ -372,12 +372,12 @@ public partial class SearchWindow : Window
     }
 
     /// <summary>
-    /// Reads the pointer through Win32; on failure it returns (0, 0), so the screen containing the
-    /// origin, or the primary screen, is used.
+    /// Reads the pointer through Win32; on failure or off Windows it returns (0, 0), so the screen
+    /// containing the origin, or the primary screen, is used.
     /// </summary>
     private static PixelPoint GetCursorPosition()
     {
-        return GetCursorPos(out var point) ? new PixelPoint(point.X, point.Y) : new PixelPoint(0, 0);
+        return OperatingSystem.IsWindows() && GetCursorPos(out var point) ? new PixelPoint(point.X, point.Y) : new PixelPoint(0, 0);
     }
 
     [DllImport("user32.dll")]
