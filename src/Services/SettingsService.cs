@@ -31,7 +31,7 @@ public sealed class AppSettings
     public bool SearchOpenWindows { get; set; } = true;
     public bool SearchSystemCommands { get; set; } = true;
     public bool SearchWindowsSettings { get; set; } = true;
-    public bool WebSearchEnabled { get; set; } = true;
+    public bool WebSearchEnabled { get; set; } = false;
     public string WebSearchEngine { get; set; } = "Google";
 
     /// <summary>
