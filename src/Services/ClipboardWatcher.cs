@@ -7,6 +7,7 @@
 using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Input.Platform;
 using Avalonia.Threading;
 
 namespace Jalvotia.Services;
@@ -44,7 +45,7 @@ public sealed class ClipboardWatcher : IDisposable
             {
                 var window = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Windows.FirstOrDefault();
                 if (window?.Clipboard is not { } clipboard) return;
-                text = await clipboard.GetTextAsync();
+                text = await clipboard.TryGetTextAsync();
                 if (_primed && text == ClipboardNative.LastText) return;
                 ClipboardNative.LastText = text;
             }
