@@ -54,7 +54,7 @@ public sealed class FileIndex
 
     /// <summary>
     /// Checked only in Enumerate against the whole dictionary count, which includes entries kept
-    /// from the cache; watcher upserts are not capped.
+    /// from the cache; single files upserted by the watcher are not capped.
     /// </summary>
     private const int MaxFiles = 150_000;
     private const int MaxDepth = 8;
@@ -324,8 +324,8 @@ public sealed class FileIndex
     {
         try
         {
-            // Only the exact path named by each event is added or removed, and handlers write to
-            // the dictionary without taking _gate.
+            // The path named by each event is added or removed, with the files under it when it is
+            // a folder, and handlers write to the dictionary without taking _gate.
             var watcher = new FileSystemWatcher(root)
             {
                 IncludeSubdirectories = true,
@@ -334,10 +334,10 @@ public sealed class FileIndex
                 EnableRaisingEvents = true,
             };
             watcher.Created += (_, e) => Upsert(e.FullPath);
-            watcher.Deleted += (_, e) => _files.TryRemove(e.FullPath, out var _);
+            watcher.Deleted += (_, e) => RemoveUnder(e.FullPath);
             watcher.Renamed += (_, e) =>
             {
-                _files.TryRemove(e.OldFullPath, out var _);
+                RemoveUnder(e.OldFullPath);
                 Upsert(e.FullPath);
             };
             lock (_gate)
@@ -348,11 +348,26 @@ public sealed class FileIndex
         catch { }
     }
 
+    private void RemoveUnder(string path)
+    {
+        // An indexed path is a file, so only other paths can be folders with entries under them.
+        if (_files.TryRemove(path, out var _))
+            return;
+        var folder = path + System.IO.Path.DirectorySeparatorChar;
+        foreach (var key in _files.Keys)
+        {
+            if (key.StartsWith(folder, StringComparison.OrdinalIgnoreCase))
+                _files.TryRemove(key, out var _);
+        }
+    }
+
     private void Upsert(string path)
     {
         try
         {
-            // Directories and paths that are already gone are not added.
+            // A directory that arrives is walked for its files; paths already gone are not added.
+            if (Directory.Exists(path))
+                Enumerate(path, CancellationToken.None);
             if (!File.Exists(path) || IsSkipped(path))
                 return;
             var name = System.IO.Path.GetFileName(path);
