@@ -8,7 +8,8 @@ public class OnboardingTests
 {
     static void StartFresh()
     {
-        File.Delete(SettingsService.Instance.FilePath);
+        if (File.Exists(SettingsService.Instance.FilePath))
+            File.Delete(SettingsService.Instance.FilePath);
         SettingsService.Instance.Load();
         Assert.True(SettingsService.Instance.IsFirstRun);
     }
