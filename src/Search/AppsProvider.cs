@@ -228,7 +228,7 @@ public sealed class AppsProvider
         return false;
     }
 
-    /// <summary>UWP / Store прилочения — exe'ы в WindowsApps/.</summary>
+    /// <summary>UWP / Store приложения — exe'ы в WindowsApps/.</summary>
     private static void LoadWindowsApps(List<AppEntry> target)
     {
         var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -333,10 +333,9 @@ public sealed class AppsProvider
             dynamic? shell = Activator.CreateInstance(type);
             if (shell is null) return null;
             dynamic? shortcut = shell.CreateShortcut(lnk);
-            var location = shortcut?.IconLocation as string;
-            if (string.IsNullOrWhiteSpace(location)) return null;
+            var path = shortcut?.IconLocation as string;
+            if (string.IsNullOrWhiteSpace(path)) return null;
 
-            var path = location;
             // The icon index after the last comma is cut off, so "C:\App\app.exe,0" becomes
             // "C:\App\app.exe". A comma at position 0 is left in place. The path is returned only
             // if the file exists.

@@ -335,8 +335,7 @@ public sealed class CalculatorProvider
                 {
                     // The argument is one unary-level operand, so "sqrt 16 + 9" is 13 and "sqrt
                     // 2^4" is 4.
-                    List<double> argument = [ParseUnary()];
-                    return Apply(name, argument);
+                    return Apply(name, [ParseUnary()]);
                 }
                 // Other bare names must be pi or e; "min 1" without parentheses throws.
                 return name switch
